@@ -77,64 +77,7 @@ namespace TelviLor
 
                             foreach (string s in reader.ReadToEnd().Split(new string[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries))
                             {
-                                /* get RAW json, may enclosed between [ and ] */
-                                string x = "";
-                                try
-                                {
-                                    // Strips array brackets and trailing commas so each line is a
-                                    // single object, e.g. [{"SensorID":"A1"}, becomes
-                                    // {"SensorID":"A1"}. Brackets inside string values are removed
-                                    // too.
-                                    x = s.Replace("[", "");
-                                    x = x.Replace("]", "");
-                                    x = x.Replace("},", "}");
-                                }
-                                catch (Exception)
-                                {
-                                }
-
-                                /* test alarm */
-                                jsonRecord jr = null;
-                                jsonRecord2 jr2 = null;
-                                jsonRecord3 jr3 = null;
-                                // Each record shape is tried in turn. A parse that throws leaves
-                                // that variable null and the exception is dropped.
-                                try
-                                {
-                                    jr = ser.Deserialize<jsonRecord>(x);
-                                }
-                                catch (Exception)
-                                {
-                                };
-                                try
-                                {
-                                    jr2 = ser.Deserialize<jsonRecord2>(x);
-                                }
-                                catch (Exception)
-                                {
-                                };
-                                try
-                                {
-                                    jr3 = ser.Deserialize<jsonRecord3>(x);
-                                }
-                                catch (Exception)
-                                {
-                                }
-                                // The other shapes are used only when the first shape fails. Only
-                                // SensorID and EventType are copied because nothing else is read
-                                // below.
-                                if (jr == null && jr2 != null)
-                                {
-                                    jr = new jsonRecord();
-                                    jr.SensorID = jr2.SensorID;
-                                    jr.EventType = jr2.EventType;
-                                }
-                                if (jr == null && jr3 != null)
-                                {
-                                    jr = new jsonRecord();
-                                    jr.SensorID = jr3.SensorID;
-                                    jr.EventType = jr3.EventType;
-                                }
+                                jsonRecord jr = ReadRecord(ser, s);
 
                                 if (jr != null)
                                 {
@@ -378,35 +321,7 @@ namespace TelviLor
                                 }
                             }
 
-                            // In delay mode every request waits 60 seconds before its reply. No
-                            // other request is accepted during that time.
-                            if (win.delay)
-                            {
-                                Thread.Sleep(60000);
-                            }
-
-                            Byte[] buf;
-                            Random rnd = new Random();
-                            // Only in delay mode, about half the replies are 500. Without delay
-                            // the reply is always 200 "OK".
-                            if (rnd.Next(2) == 1 && win.delay)
-                            {
-                                buf = Encoding.UTF8.GetBytes("Internal Server Error");
-                                ctx.Response.StatusCode = 500;
-                            }
-                            else
-                            {
-                                buf = Encoding.UTF8.GetBytes("OK");
-                                ctx.Response.StatusCode = 200;
-                            }
-                            // With an explicit length and keep-alive off, each reply ends its
-                            // connection, so every event batch arrives on a new request.
-                            ctx.Response.KeepAlive = false;
-                            ctx.Response.ContentLength64 = buf.Length;
-                            Stream respStream = ctx.Response.OutputStream;
-                            respStream.Write(buf, 0, buf.Length);
-                            respStream.Close();
-                            ctx.Response.Close();
+                            Reply(ctx, win.delay);
                         }
                         listener.Close();
                     }
@@ -416,6 +331,111 @@ namespace TelviLor
                     Console.WriteLine(e.Message);
                 }
             }
+
+            /// <summary>
+            /// Reads one line of a posted body as one of the record shapes below. It gives null when
+            /// no shape parses.
+            /// </summary>
+            public static jsonRecord ReadRecord(JavaScriptSerializer ser, string s)
+            {
+                /* get RAW json, may enclosed between [ and ] */
+                string x = "";
+                try
+                {
+                    // Strips array brackets and trailing commas so each line is a
+                    // single object, e.g. [{"SensorID":"A1"}, becomes
+                    // {"SensorID":"A1"}. Brackets inside string values are removed
+                    // too.
+                    x = s.Replace("[", "");
+                    x = x.Replace("]", "");
+                    x = x.Replace("},", "}");
+                }
+                catch (Exception)
+                {
+                }
+
+                /* test alarm */
+                jsonRecord jr = null;
+                jsonRecord2 jr2 = null;
+                jsonRecord3 jr3 = null;
+                // Each record shape is tried in turn. A parse that throws leaves
+                // that variable null and the exception is dropped.
+                try
+                {
+                    jr = ser.Deserialize<jsonRecord>(x);
+                }
+                catch (Exception)
+                {
+                };
+                try
+                {
+                    jr2 = ser.Deserialize<jsonRecord2>(x);
+                }
+                catch (Exception)
+                {
+                };
+                try
+                {
+                    jr3 = ser.Deserialize<jsonRecord3>(x);
+                }
+                catch (Exception)
+                {
+                }
+                // The other shapes are used only when the first shape fails. Only
+                // SensorID and EventType are copied because nothing else is read
+                // by the callers.
+                if (jr == null && jr2 != null)
+                {
+                    jr = new jsonRecord();
+                    jr.SensorID = jr2.SensorID;
+                    jr.EventType = jr2.EventType;
+                }
+                if (jr == null && jr3 != null)
+                {
+                    jr = new jsonRecord();
+                    jr.SensorID = jr3.SensorID;
+                    jr.EventType = jr3.EventType;
+                }
+                return jr;
+            }
+
+            /// <summary>
+            /// Replies to one posted request, after 60 seconds and about half the time with 500 in
+            /// delay mode.
+            /// </summary>
+            public static void Reply(HttpListenerContext ctx, bool delay)
+            {
+                // In delay mode every request waits 60 seconds before its reply. No
+                // other request is accepted during that time.
+                if (delay)
+                {
+                    Thread.Sleep(60000);
+                }
+
+                Byte[] buf;
+                Random rnd = new Random();
+                // Only in delay mode, about half the replies are 500. Without delay
+                // the reply is always 200 "OK".
+                if (rnd.Next(2) == 1 && delay)
+                {
+                    buf = Encoding.UTF8.GetBytes("Internal Server Error");
+                    ctx.Response.StatusCode = 500;
+                }
+                else
+                {
+                    buf = Encoding.UTF8.GetBytes("OK");
+                    ctx.Response.StatusCode = 200;
+                }
+                // With an explicit length and keep-alive off, each reply ends its
+                // connection, so every event batch arrives on a new request.
+                ctx.Response.KeepAlive = false;
+                ctx.Response.ContentLength64 = buf.Length;
+                Stream respStream = ctx.Response.OutputStream;
+                respStream.Write(buf, 0, buf.Length);
+                respStream.Close();
+                ctx.Response.Close();
+            }
+
             /// <summary>
             /// Called from Window_Closing. Stopping the listener makes the blocked GetContext
             /// throw, which ends ProcessRequest and lets its thread finish.
