@@ -256,10 +256,10 @@ namespace TelviLor
                 Mouse.OverrideCursor = Cursors.Wait;
                 //set config
                 //download settings or firmware
-                string credentials = Convert.ToBase64String(
-                        System.Text.Encoding.ASCII.GetBytes(settings.txtUser.Text + ":" + settings.txtPwd.Text));
                 foreach (GridRow item in dataGrid1.SelectedItems)
                 {
+                    string credentials = Convert.ToBase64String(
+                            System.Text.Encoding.ASCII.GetBytes(settings.txtUser.Text + ":" + settings.txtPwd.Text));
                     if (settings.chkChangeCfg.IsChecked == true ||
                         settings.chkChangeEMS.IsChecked == true ||
                         settings.chkChangeLocalCancel.IsChecked == true ||
@@ -405,9 +405,7 @@ namespace TelviLor
                             string Content = enctype.ReadAsStringAsync().Result;
                             SendHTML(item, Content, credentials, false, "/system.shtm");
                             // The credentials are rebuilt with the new password so the reboot
-                            // below authenticates after the change. This variable is not reset per
-                            // device, so every later device in the selection is sent the new
-                            // password.
+                            // below authenticates after the change.
                             credentials = Convert.ToBase64String(
                                 System.Text.Encoding.ASCII.GetBytes(settings.txtUser.Text + ":" + settings.txtNewPwd.Text));
                         }
