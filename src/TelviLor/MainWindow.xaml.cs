@@ -520,9 +520,7 @@ namespace TelviLor
 
         public static void SendHTML(GridRow item, string body, string credentials, bool boot, string url)
         {
-            // The port is parsed as Int16, so a port above 32767 throws OverflowException before
-            // any connection is made.
-            var socket = CreateSocket(item.Address, System.Int16.Parse(item.Port));
+            var socket = CreateSocket(item.Address, int.Parse(item.Port));
             SendRequest(socket, item.Address, url, credentials, body);
             if(!boot)
                 GetResponse(socket);
