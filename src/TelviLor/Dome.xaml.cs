@@ -186,7 +186,7 @@ namespace TelviLor
                                                     {
                                                         win.txtLEDA1.Foreground = new SolidColorBrush(Colors.Red);
                                                         win.txtRelay.Foreground = new SolidColorBrush(Colors.Black);
-                                                        win.txtRelay.Foreground = new SolidColorBrush(Colors.Black);
+                                                        win.chkBtn2.Foreground = new SolidColorBrush(Colors.LightGreen);
                                                     }
                                                 }
                                                 else if (jr.SensorID.EndsWith("A3"))
