@@ -41,8 +41,8 @@ namespace TelviLor
 
         public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
         {
-            // A null or unparsable value throws here, outside IsInSubnet's catch.
-            Brush brush = new SolidColorBrush(IsInSubnet(IPAddress.Parse((string)value))?Colors.LightGreen:Colors.Red);
+            // A null or unparsable value counts as not local.
+            Brush brush = new SolidColorBrush(IPAddress.TryParse(value as string, out IPAddress ip) && IsInSubnet(ip)?Colors.LightGreen:Colors.Red);
             return brush;
         }
 
