@@ -46,9 +46,9 @@ namespace TelviLor
                 }));
             }
             /// <summary>
-            /// Blocks its thread for the life of the window. Any exception, including the one
-            /// GetContext throws once Stop is called, ends the loop and is only written to the
-            /// console.
+            /// Blocks its thread for the life of the window. Any exception outside the reply,
+            /// including the one GetContext throws once Stop is called, ends the loop and is only
+            /// written to the console.
             /// </summary>
             public void ProcessRequest()
             {
@@ -99,7 +99,8 @@ namespace TelviLor
                                                 win.chkPend1.IsChecked = true;
                                                 // The timer is created here on the UI thread, so its
                                                 // Tick runs on the UI dispatcher. Each pendant event
-                                                // creates a fresh timer.
+                                                // stops the last timer and creates a fresh one.
+                                                this.clearColourTimer?.Stop();
                                                 this.clearColourTimer = new System.Windows.Threading.DispatcherTimer();
                                                 this.clearColourTimer.Tick += new EventHandler(clearColourTimer_Tick);
                                                 this.clearColourTimer.Interval = new TimeSpan(0, 0, 6);
@@ -427,13 +428,21 @@ namespace TelviLor
                     ctx.Response.StatusCode = 200;
                 }
                 // With an explicit length and keep-alive off, each reply ends its
-                // connection, so every event batch arrives on a new request.
-                ctx.Response.KeepAlive = false;
-                ctx.Response.ContentLength64 = buf.Length;
-                Stream respStream = ctx.Response.OutputStream;
-                respStream.Write(buf, 0, buf.Length);
-                respStream.Close();
-                ctx.Response.Close();
+                // connection, so every event batch arrives on a new request. A sender that has
+                // gone away loses its reply, and the listener goes on.
+                try
+                {
+                    ctx.Response.KeepAlive = false;
+                    ctx.Response.ContentLength64 = buf.Length;
+                    Stream respStream = ctx.Response.OutputStream;
+                    respStream.Write(buf, 0, buf.Length);
+                    respStream.Close();
+                    ctx.Response.Close();
+                }
+                catch (Exception e)
+                {
+                    Console.WriteLine(e.Message);
+                }
             }
 
             /// <summary>
