@@ -84,7 +84,7 @@ namespace TelviLor
 
             catch (Exception)
             {
-                return;
+                throw;
             }
         }
 
@@ -150,8 +150,9 @@ namespace TelviLor
                 // Substring(11) drops the 10-character "MIPOSITION" prefix plus one separator. The
                 // rest becomes the version, e.g. "MIPOSITION_1_2_3B0" gives "1.2.3B0" and then
                 // "1.2.3"; "_1_2B45" gives "1.2 Build 45"; "_1_2BDEBUG" gives "1.2 Debug";
-                // "_SERVICE" gives an empty version.
-                string ver = args.Service.Substring(11);
+                // "_SERVICE" gives an empty version, and so does a service string of 11 characters
+                // or fewer, or none, which Shift lets through.
+                string ver = args.Service?.Length > 11 ? args.Service.Substring(11) : "";
                 // Underscores become dots before the suffix checks, so the checks below compare
                 // against the dotted form.
                 ver = ver.Replace('_', '.');
@@ -381,7 +382,7 @@ namespace TelviLor
                                     Stream = fs,
                                     Credentials = credentials
                                 } };
-                                // UploadFiles catches its own errors and returns null, so the
+                                // UploadFiles reports its own errors and returns null, so the
                                 // catch below only sees failures opening the file or finding a
                                 // local address.
                                 UploadFiles(URL, files, "192.168.4.10", GetLocalIPAddress());
@@ -395,29 +396,36 @@ namespace TelviLor
                     }
                     if (settings.chkBoot.IsChecked == true || settings.chkChangePwd.IsChecked == true)
                     {
-                        List<KeyValuePair<string, string>> formData = new List<KeyValuePair<string, string>>();
-                        if (settings.chkChangePwd.IsChecked == true)
+                        try
                         {
-                            formData.Add(new KeyValuePair<string, string>("OldPwd", settings.txtPwd.Text));
-                            formData.Add(new KeyValuePair<string, string>("NewPwd", settings.txtNewPwd.Text));
-                            formData.Add(new KeyValuePair<string, string>("END", "1"));
-                            var enctype = new FormUrlEncodedContent(formData);
-                            string Content = enctype.ReadAsStringAsync().Result;
-                            SendHTML(item, Content, credentials, false, "/system.shtm");
-                            // The credentials are rebuilt with the new password so the reboot
-                            // below authenticates after the change.
-                            credentials = Convert.ToBase64String(
-                                System.Text.Encoding.ASCII.GetBytes(settings.txtUser.Text + ":" + settings.txtNewPwd.Text));
+                            List<KeyValuePair<string, string>> formData = new List<KeyValuePair<string, string>>();
+                            if (settings.chkChangePwd.IsChecked == true)
+                            {
+                                formData.Add(new KeyValuePair<string, string>("OldPwd", settings.txtPwd.Text));
+                                formData.Add(new KeyValuePair<string, string>("NewPwd", settings.txtNewPwd.Text));
+                                formData.Add(new KeyValuePair<string, string>("END", "1"));
+                                var enctype = new FormUrlEncodedContent(formData);
+                                string Content = enctype.ReadAsStringAsync().Result;
+                                SendHTML(item, Content, credentials, false, "/system.shtm");
+                                // The credentials are rebuilt with the new password so the reboot
+                                // below authenticates after the change.
+                                credentials = Convert.ToBase64String(
+                                    System.Text.Encoding.ASCII.GetBytes(settings.txtUser.Text + ":" + settings.txtNewPwd.Text));
+                            }
+                            if (settings.chkBoot.IsChecked == true)
+                            {
+                                formData.Clear();
+                                formData.Add(new KeyValuePair<string, string>("Reboot", "1"));
+                                var enctype = new FormUrlEncodedContent(formData);
+                                string Content = enctype.ReadAsStringAsync().Result;
+                                // Boot is true, so no response is read, because the device restarts
+                                // instead of answering.
+                                SendHTML(item, Content, credentials, true, "/system.shtm");
+                            }
                         }
-                        if (settings.chkBoot.IsChecked == true)
+                        catch (Exception ex)
                         {
-                            formData.Clear();
-                            formData.Add(new KeyValuePair<string, string>("Reboot", "1"));
-                            var enctype = new FormUrlEncodedContent(formData);
-                            string Content = enctype.ReadAsStringAsync().Result;
-                            // Boot is true, so no response is read, because the device restarts
-                            // instead of answering.
-                            SendHTML(item, Content, credentials, true, "/system.shtm");
+                            MessageBox.Show("For IP:" + item.Address + ":" + ex.Message);
                         }
                     }
                 }
@@ -520,17 +528,27 @@ namespace TelviLor
 
         public static void SendHTML(GridRow item, string body, string credentials, bool boot, string url)
         {
-            var socket = CreateSocket(item.Address, int.Parse(item.Port));
-            SendRequest(socket, item.Address, url, credentials, body);
-            if(!boot)
-                GetResponse(socket);
-            socket.Close();
+            using (var socket = CreateSocket(item.Address, int.Parse(item.Port)))
+            {
+                SendRequest(socket, item.Address, url, credentials, body);
+                if(!boot)
+                    GetResponse(socket);
+                socket.Close();
+            }
         }
 
         private static Socket CreateSocket(string address, int port)
         {
             Socket socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
-            socket.Connect(address, port);
+            try
+            {
+                socket.Connect(address, port);
+            }
+            catch
+            {
+                socket.Close();
+                throw;
+            }
             if (socket.Connected)
             {
                 return socket;
@@ -585,14 +603,18 @@ namespace TelviLor
             boundary = "--" + boundary;
             try
             {
+                // Headers can no longer change once the request stream is open.
+                foreach (var file in files)
+                {
+                    if (file.Credentials.Length > 0)
+                    {
+                        request.Headers[HttpRequestHeader.Authorization] = "Basic " + file.Credentials;
+                    }
+                }
                 using (var requestStream = request.GetRequestStream())
                 {
                     foreach (var file in files)
                     {
-                        if (file.Credentials.Length > 0)
-                        {
-                            request.Headers[HttpRequestHeader.Authorization] = "Basic " + file.Credentials;
-                        }
                         // Write boundary.
                         byte[] boundarybytes = System.Text.Encoding.ASCII.GetBytes(boundary + Environment.NewLine);
                         requestStream.Write(boundarybytes, 0, boundarybytes.Length);
@@ -612,7 +634,8 @@ namespace TelviLor
                             StreamReader sr = new StreamReader(file.Stream);
                             string tmp = sr.ReadToEnd();
                             tmp = tmp.Replace(from, to);
-                            requestStream.Write(System.Text.Encoding.Default.GetBytes(tmp), 0, tmp.Length);
+                            byte[] jsonBytes = System.Text.Encoding.Default.GetBytes(tmp);
+                            requestStream.Write(jsonBytes, 0, jsonBytes.Length);
                             contentTypeBytes = System.Text.Encoding.ASCII.GetBytes(Environment.NewLine);
                             requestStream.Write(contentTypeBytes, 0, contentTypeBytes.Length);
                             continue;
@@ -638,7 +661,7 @@ namespace TelviLor
             }
             catch(Exception ex)
             {
-                Console.WriteLine(ex.Message);
+                MessageBox.Show("For " + address + ":" + ex.Message);
                 return null;
             }
         }
@@ -694,23 +717,30 @@ namespace TelviLor
             }
 
             System.Windows.Forms.Cursor.Current = System.Windows.Forms.Cursors.WaitCursor;
-            using (FileStream fs = File.Open(
-                filename, FileMode.Open))
+            try
             {
-                string URL = "http://" + selectedRow.Address + "/firmwareupdate.htm";
-                string username = "admin";
-                string password = "";
-                string credentials = Convert.ToBase64String(
-                    System.Text.Encoding.ASCII.GetBytes(username + ":" + password));
-                var files = new List<UploadFile> { new UploadFile
+                using (FileStream fs = File.Open(
+                    filename, FileMode.Open))
                 {
-                    Name = "config",
-                    Filename = filename,
-                    ContentType = "application/octet-stream",
-                    Stream = fs,
-                    Credentials = credentials
-                } };
-                UploadFiles(URL, files, "192.168.4.10", GetLocalIPAddress());
+                    string URL = "http://" + selectedRow.Address + "/firmwareupdate.htm";
+                    string username = "admin";
+                    string password = "";
+                    string credentials = Convert.ToBase64String(
+                        System.Text.Encoding.ASCII.GetBytes(username + ":" + password));
+                    var files = new List<UploadFile> { new UploadFile
+                    {
+                        Name = "config",
+                        Filename = filename,
+                        ContentType = "application/octet-stream",
+                        Stream = fs,
+                        Credentials = credentials
+                    } };
+                    UploadFiles(URL, files, "192.168.4.10", GetLocalIPAddress());
+                }
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show("For IP:" + selectedRow.Address + ":" + ex.Message);
             }
             System.Windows.Forms.Cursor.Current = System.Windows.Forms.Cursors.Default;
         }
