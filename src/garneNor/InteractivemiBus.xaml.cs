@@ -64,8 +64,8 @@ namespace garneNor
 
                 SetDomeColour(light, parm.PersistId - 2);
                 // Only dome 1's colour is kept, because a sound change re-sends miBusSet1 with
-                // CurCol1.
-                if (light.Name[light.Name.Length - 1] == '1') myBus.CurCol1 = parm.PersistId - 2;
+                // CurCol1. With no device selected nothing is sent, so nothing is kept.
+                if (light.Name[light.Name.Length - 1] == '1' && myBus.lstmiBus.SelectedItems.Count > 0) myBus.CurCol1 = parm.PersistId - 2;
 
                 // The code takes PersistId - 2 as the colour index, which must match
                 // SetDomeColour: Off 0, Red 1, Green 2, Amber 3, Blue 4, Violet 5, Cyan 6, White
@@ -166,8 +166,8 @@ namespace garneNor
                 string base64BasicAuth = Convert.ToBase64String(Encoding.ASCII.GetBytes("admin:" + myBus.txtPwd.Text));
 
                 // The menu gives Sound Off 0 and Sound 1 to 15 as 1 to 15, and every later colour
-                // post sends this value.
-                myBus.CurSnd = parm.PersistId - 2;
+                // post sends this value. With no device selected nothing is sent, so nothing is kept.
+                if (myBus.lstmiBus.SelectedItems.Count > 0) myBus.CurSnd = parm.PersistId - 2;
                 SetDomeSnd(light, parm.PersistId - 2);
 
                 foreach (RowItem row in myBus.lstmiBus.SelectedItems)
@@ -228,7 +228,7 @@ namespace garneNor
             foreach (Match m in Regex.Matches(tbl, @"<tr><td>.+?</tr>"))    // split into rows
             {
                 List<string> vals = new List<String>();
-                foreach (Match m2 in Regex.Matches(m.Value, @"td>.+?<"))   // split columns
+                foreach (Match m2 in Regex.Matches(m.Value, @"(?<=<)td>.+?<"))   // split columns
                 {
                     // This drops the leading "td>" and the trailing "<", so "<td>7</td>" yields
                     // "7".
