@@ -7,6 +7,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Text;
+using System.Web;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
@@ -84,6 +85,7 @@ namespace garneNor
             dispatcherTimer.Tick += dispatcherTimer_Tick;
             dispatcherTimer.Interval = new TimeSpan(0, 0, 1);
             dispatcherTimer.Start();
+            Closed += (s, e) => dispatcherTimer.Stop();
             InitializeComponent();
         }
 
@@ -154,16 +156,17 @@ namespace garneNor
                                 // if none has run yet.
                                 string json = @"[{{""BaseName"":""{0}"", ""Description"":""{1}"", ""EventType"":""Alarm"", ""SensorID"":""{2}"", ""LastAntenna"":""0"", ""LastBase"":"""", ""LowBattery"":""false"", ""TimeStamp"":""{3}""}}]";
                                 HttpContent content = new StringContent(string.Format(json,
-                                    basename, location, cbDev,
+                                    HttpUtility.JavaScriptStringEncode(basename), HttpUtility.JavaScriptStringEncode(location), cbDev,
                                     DateTime.Now.ToString("yyyyMMddHHmmss")), Encoding.UTF8, "application/json");
 
-                                // The "json:" scheme in server_name is sent as HTTP. Wait blocks
-                                // the UI thread, so any failure arrives here as an exception. The
-                                // first one stops the remaining sensors. A non-success HTTP status
-                                // does not throw.
-                                new HttpClient()
-                                    .PostAsync(server.Replace("json:", "http:"), content)
-                                    .Wait();
+                                // The "json:" scheme in server_name is sent as HTTP. Result blocks
+                                // the UI thread, so any failure, an error status included, arrives
+                                // here as an exception. The first one stops the remaining sensors.
+                                using (var client = new HttpClient())
+                                using (var response = client.PostAsync(server.Replace("json:", "http:"), content).Result)
+                                {
+                                    response.EnsureSuccessStatusCode();
+                                }
                             }
                         }
                     }
@@ -191,12 +194,14 @@ namespace garneNor
                                 // Same payload as the alarm, but EventType Normal.
                                 string json = @"[{{""BaseName"":""{0}"", ""Description"":""{1}"", ""EventType"":""Normal"", ""SensorID"":""{2}"", ""LastAntenna"":""0"", ""LastBase"":"""", ""LowBattery"":""false"", ""TimeStamp"":""{3}""}}]";
                                 HttpContent content = new StringContent(string.Format(json,
-                                    basename, location, cbDev,
+                                    HttpUtility.JavaScriptStringEncode(basename), HttpUtility.JavaScriptStringEncode(location), cbDev,
                                     DateTime.Now.ToString("yyyyMMddHHmmss")), Encoding.UTF8, "application/json");
 
-                                new HttpClient()
-                                    .PostAsync(server.Replace("json:", "http:"), content)
-                                    .Wait();
+                                using (var client = new HttpClient())
+                                using (var response = client.PostAsync(server.Replace("json:", "http:"), content).Result)
+                                {
+                                    response.EnsureSuccessStatusCode();
+                                }
                             }
                         }
                     }
@@ -222,8 +227,8 @@ namespace garneNor
         }
 
         /// <summary>
-        /// Any failure shows a message box. While polling is on, this repeats every second until
-        /// the beacon answers.
+        /// Any failure shows a message box. While polling is on, this repeats a second after each
+        /// box is closed, until the beacon answers.
         /// </summary>
         private void doPoll()
         {
@@ -251,7 +256,13 @@ namespace garneNor
         private void dispatcherTimer_Tick(object sender, EventArgs e)
         {
             if (Poll)
+            {
+                // The timer stops while a poll runs, so an error box does not let ticks stack up
+                // more polls and boxes behind it.
+                dispatcherTimer.Stop();
                 doPoll();
+                if (IsVisible) dispatcherTimer.Start();
+            }
         }
 
         /// <summary>

@@ -11,6 +11,7 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Shapes;
 using System.Windows.Media.Imaging;
+using System.Web;
 
 using Newtonsoft.Json;
 
@@ -89,6 +90,7 @@ namespace garneNor
             dispatcherTimer.Tick += new EventHandler(dispatcherTimer_Tick);
             dispatcherTimer.Interval = TimeSpan.FromMilliseconds(500);
             dispatcherTimer.Start();
+            Closed += (s, e) => dispatcherTimer.Stop();
             InitializeComponent();
         }
 
@@ -287,12 +289,15 @@ namespace garneNor
                                 // one they format as empty strings.
                                 string wsend = "[{{\"BaseName\":\"{0}\", \"Description\":\"{1}\", \"EventType\":\"Alarm\", \"SensorID\":\"{2}\", \"LastAntenna\":\"0\", \"LastBase\":\"\", \"LowBattery\":\"false\", \"TimeStamp\":\"{3}\"}}]";
                                 // The timestamp is local time as 14 digits, year down to seconds.
-                                var cont = new StringContent(string.Format(wsend, basename, location, sendname, localDate.ToString("yyyyMMddHHmmss")), Encoding.UTF8, "application/json");
-                                var restwrite = new System.Net.Http.HttpClient();
+                                var cont = new StringContent(string.Format(wsend, HttpUtility.JavaScriptStringEncode(basename), HttpUtility.JavaScriptStringEncode(location), sendname, localDate.ToString("yyyyMMddHHmmss")), Encoding.UTF8, "application/json");
                                 // server_name carries a "json:" scheme, and it is rewritten to
                                 // "http:" for the post. Each send waits, so devices go one at a
-                                // time. The first failure skips the rest.
-                                restwrite.PostAsync(server.Replace("json:", "http:"), cont).Wait();
+                                // time. The first failure, an error status included, skips the rest.
+                                using (var restwrite = new System.Net.Http.HttpClient())
+                                using (var response = restwrite.PostAsync(server.Replace("json:", "http:"), cont).Result)
+                                {
+                                    response.EnsureSuccessStatusCode();
+                                }
                             }
                         }
 
@@ -330,9 +335,12 @@ namespace garneNor
                                 // This is the same event as Send Wireless, but EventType "Normal"
                                 // marks the cancel.
                                 string wsend = "[{{\"BaseName\":\"{0}\", \"Description\":\"{1}\", \"EventType\":\"Normal\", \"SensorID\":\"{2}\", \"LastAntenna\":\"0\", \"LastBase\":\"\", \"LowBattery\":\"false\", \"TimeStamp\":\"{3}\"}}]";
-                                var cont = new StringContent(string.Format(wsend, basename, location, sendname, localDate.ToString("yyyyMMddHHmmss")), Encoding.UTF8, "application/json");
-                                var restwrite = new System.Net.Http.HttpClient();
-                                restwrite.PostAsync(server.Replace("json:", "http:"), cont).Wait();
+                                var cont = new StringContent(string.Format(wsend, HttpUtility.JavaScriptStringEncode(basename), HttpUtility.JavaScriptStringEncode(location), sendname, localDate.ToString("yyyyMMddHHmmss")), Encoding.UTF8, "application/json");
+                                using (var restwrite = new System.Net.Http.HttpClient())
+                                using (var response = restwrite.PostAsync(server.Replace("json:", "http:"), cont).Result)
+                                {
+                                    response.EnsureSuccessStatusCode();
+                                }
                             }
                         }
 
@@ -409,9 +417,13 @@ namespace garneNor
             {
                 // Polling happens only on even ticks, so about once a second. Odd ticks only
                 // redraw the flash phase from the last poll.
+                // The timer stops while a poll runs, so an error box does not let ticks stack up
+                // more polls and boxes behind it.
                 if ((flashstate & 1) == 0)
                 {
+                    dispatcherTimer.Stop();
                     doPoll();
+                    if (IsVisible) dispatcherTimer.Start();
                 }
                 SetDomeColour(rect1, domeColor[0], domeFlash[0]);
                 SetDomeColour(rect2, domeColor[1], domeFlash[1]);
