@@ -23,7 +23,6 @@ namespace TelviLor
 {
     public partial class MainWindow : Window
     {
-        private static uint @interface = 0;
         private static bool ShiftDown;
         private ZeroconfResolver resolv;
         private DispatcherTimer dispatcherTimer;
@@ -76,16 +75,7 @@ namespace TelviLor
 
         public MainWindow()
         {
-            try
-            {
-                InitializeComponent();
-                return;
-            }
-
-            catch (Exception)
-            {
-                throw;
-            }
+            InitializeComponent();
         }
 
         private void Window_Loaded(object sender, RoutedEventArgs e)
@@ -212,14 +202,14 @@ namespace TelviLor
             }
             var selectedRow = (dataGrid1.SelectedItem as GridRow);
             Trace.WriteLine($"{selectedRow.Address}");
-            var tmpIP = gridlist.Where(x => x.Service == selectedRow.Service).FirstOrDefault();
-            if (tmpIP.Port.Equals("80"))
+            var listedRow = gridlist.Where(x => x.Service == selectedRow.Service).FirstOrDefault();
+            if (listedRow.Port.Equals("80"))
             {
                 Process.Start("http://" + selectedRow.Address);
             }
             else
             {
-                Process.Start("http://" + selectedRow.Address + ":" + tmpIP.Port);
+                Process.Start("http://" + selectedRow.Address + ":" + listedRow.Port);
             }
         }
 
@@ -559,7 +549,7 @@ namespace TelviLor
             }
         }
 
-        private static void SendRequest(Socket socket, string ip, string url, string creds, string resource)
+        private static void SendRequest(Socket socket, string ip, string url, string creds, string body)
         {
             string requestHeader =
             "POST {0} HTTP/1.1\r\n" +
@@ -569,8 +559,8 @@ namespace TelviLor
             "Content-Length: {3}\r\n\r\n";
             // Content-Length counts characters of the body. It matches the byte count only because
             // the form-encoded body is plain ASCII, e.g. "Reboot=1" gives Content-Length 8.
-            string tmp = string.Format(requestHeader, url, ip, creds, resource.Length);
-            byte[] messageBytes = Encoding.ASCII.GetBytes(tmp + resource);
+            string tmp = string.Format(requestHeader, url, ip, creds, body.Length);
+            byte[] messageBytes = Encoding.ASCII.GetBytes(tmp + body);
             socket.Send(messageBytes);
         }
 
