@@ -304,7 +304,7 @@ namespace TelviLor
                                         // Cancel and Supervision. Nothing here disables it again.
                                         bool allChecked = true;
                                         /* enable done button */
-                                        foreach (CheckBox c in MyEnum.GetVisualChildren<CheckBox>(win))
+                                        foreach (CheckBox c in VisualTreeWalker.GetVisualChildren<CheckBox>(win))
                                         {
                                             if (c != null)
                                             {

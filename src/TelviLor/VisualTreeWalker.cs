@@ -4,7 +4,7 @@ using System.Windows.Media;
 
 namespace TelviLor
 {
-    public static class MyEnum
+    public static class VisualTreeWalker
     {
         /// <summary>
         /// Yields every descendant of type T in the visual tree of parent, depth first.
