@@ -367,14 +367,14 @@ namespace TelviLor
                 }
                 catch (Exception)
                 {
-                };
+                }
                 try
                 {
                     jr2 = ser.Deserialize<jsonRecord2>(x);
                 }
                 catch (Exception)
                 {
-                };
+                }
                 try
                 {
                     jr3 = ser.Deserialize<jsonRecord3>(x);
@@ -510,10 +510,10 @@ namespace TelviLor
         bool delay;
 
         /// <summary>
-        /// The address supplies the Service appended to the title. In delay mode the XAML title is
+        /// The item supplies the Service appended to the title. In delay mode the XAML title is
         /// replaced first, so the delay and error behaviour is visible.
         /// </summary>
-        public Dome(bool delay, MainWindow.GridRow address)
+        public Dome(bool delay, MainWindow.GridRow item)
         {
             this.delay = delay;
             
@@ -523,7 +523,7 @@ namespace TelviLor
             {
                 this.winDome.Title = "miDome/miBus Test with 60s Delay/Error";
             }
-            this.winDome.Title = this.winDome.Title + " " + address.Service;
+            this.winDome.Title = this.winDome.Title + " " + item.Service;
         }
 
         private void btnDone_Click(object sender, RoutedEventArgs e)

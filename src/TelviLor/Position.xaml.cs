@@ -18,7 +18,7 @@ namespace TelviLor
         /// </summary>
         bool delay;
 
-        public Position(bool delay, MainWindow.GridRow address)
+        public Position(bool delay, MainWindow.GridRow item)
         {
             this.delay = delay;
 
@@ -28,7 +28,7 @@ namespace TelviLor
             {
                 this.Title = "Position Test with 60s Delay/Error";
             }
-            this.Title = this.Title + " " + address.Service;
+            this.Title = this.Title + " " + item.Service;
         }
 
         private void btnDone_Click(object sender, RoutedEventArgs e)
