@@ -81,9 +81,9 @@ namespace garneNor
                         pairs.Add(new KeyValuePair<string, string>("miBusSet" + light.Name[light.Name.Length - 1].ToString(), row.Serial + "," + (parm.PersistId - 2).ToString() + "," + myBus.CurSnd.ToString()));
                         pairs.Add(new KeyValuePair<string, string>("END", "1"));
                         var req = new FormUrlEncodedContent(pairs);
-                        var req2 = req.ReadAsStringAsync().Result;
+                        var body = req.ReadAsStringAsync().Result;
 
-                        TelviLor.MainWindow.SendHTML(myBus.item, req2, base64BasicAuth, false, "/mibus.shtm");
+                        TelviLor.MainWindow.SendHTML(myBus.item, body, base64BasicAuth, false, "/mibus.shtm");
                         // With several devices selected, each post is followed by 800 ms on the UI
                         // thread, so n devices block for n × 0.8 s.
                         if (myBus.lstmiBus.SelectedItems.Count > 1) Thread.Sleep(800);
@@ -181,9 +181,9 @@ namespace garneNor
                         pairs.Add(new KeyValuePair<string, string>("miBusSet1", row.Serial + "," + myBus.CurCol1.ToString() + "," + myBus.CurSnd.ToString()));
                         pairs.Add(new KeyValuePair<string, string>("END", "1"));
                         var req = new FormUrlEncodedContent(pairs);
-                        var req2 = req.ReadAsStringAsync().Result;
+                        var body = req.ReadAsStringAsync().Result;
 
-                        TelviLor.MainWindow.SendHTML(myBus.item, req2, base64BasicAuth, false, "/mibus.shtm");
+                        TelviLor.MainWindow.SendHTML(myBus.item, body, base64BasicAuth, false, "/mibus.shtm");
                         if (myBus.lstmiBus.SelectedItems.Count > 1) Thread.Sleep(800);
                     }
                     catch (Exception e) //catch any exception and report
@@ -264,13 +264,13 @@ namespace garneNor
                         List<KeyValuePair<string, string>> pairs = new List<KeyValuePair<string, string>>();
                         // Triggers address a device by its list Id, while the dome and sound posts
                         // use its serial number.
-                        pairs.Add(new KeyValuePair<string, string>("miBusBut", row.Id.ToString()));
+                        pairs.Add(new KeyValuePair<string, string>("miBusBut", row.Id));
                         pairs.Add(new KeyValuePair<string, string>("miBusTrig", trig));
                         pairs.Add(new KeyValuePair<string, string>("END", "1"));
                         var req = new FormUrlEncodedContent(pairs);
-                        var req2 = req.ReadAsStringAsync().Result;
+                        var body = req.ReadAsStringAsync().Result;
 
-                        TelviLor.MainWindow.SendHTML(item, req2, base64BasicAuth, false, "/mibus.shtm");
+                        TelviLor.MainWindow.SendHTML(item, body, base64BasicAuth, false, "/mibus.shtm");
                         if( lstmiBus.SelectedItems.Count > 1 ) Thread.Sleep(800);
                     }
                     catch (Exception er) //catch any exception and report
